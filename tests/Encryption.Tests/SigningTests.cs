@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -45,7 +46,12 @@ namespace Encryption.Tests
         [Fact]
         public void SignMsg_MakesDetachedSignature()
         {
-            CheckDetached(Message, SingleSigner.SignMsg(Message, _certificate));
+            var signature = SingleSigner.SignMsg(Message, _certificate);
+            CheckDetached(Message, signature);
+
+            // так её проверяет получатель в примере Sign
+            var verifyMsg = typeof(SingleSigner).GetMethod("VerifyMsg", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.True((bool)verifyMsg.Invoke(null, new object[] { Message, signature }));
         }
 
         [Fact]

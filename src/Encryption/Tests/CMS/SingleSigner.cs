@@ -49,7 +49,7 @@ namespace Samples.CMS
             Console.WriteLine("------------------------------{0}", Environment.NewLine);
 
             // Verify the SignedCms.
-            if (VerifyMsg(encodedSignedCms))
+            if (VerifyMsg(msg, encodedSignedCms))
                 Console.WriteLine("{0}Сообщение проверено.", Environment.NewLine);
             else
                 Console.WriteLine("{0}Ошибка при проверке сообщения.", Environment.NewLine);
@@ -109,10 +109,10 @@ namespace Samples.CMS
 
 
         // Verify the signature of a CMS/PKCS #7 message.
-        private static bool VerifyMsg(byte[] encodedSignedCms)
+        private static bool VerifyMsg(byte[] msg, byte[] encodedSignedCms)
         {
             // Prepare object to be verified.
-            var signedCms = new SignedCms();
+            var signedCms = new SignedCms(new ContentInfo(msg), true);
 
             // Decode PKCS #7 signed document.
             signedCms.Decode(encodedSignedCms);
