@@ -23,21 +23,20 @@ namespace IS.GTNExpert.Platform.Encryption
             {
                 var store = new X509Store(StoreName.My, isLocal ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
-                var x509Certificate2Collection1 = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
-                var x509Certificate2Collection2 = store.Certificates;
+                var foundCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
                 var list = "";
-                foreach (X509Certificate2 cert in x509Certificate2Collection2)
+                foreach (X509Certificate2 cert in store.Certificates)
                 {
                     list += string.Format("CN = {0}\r\nSN = {1}\r\nTP = {2}\r\n\r\n", cert.Subject, cert.SerialNumber, cert.Thumbprint);
                 }
-                if (x509Certificate2Collection1.Count == 0)
+                if (foundCertificates.Count == 0)
                 {
                     throw new FileNotFoundException(
                         string.Format("Сертификат клиент не найден. Отпечаток {0}.{1}Сертификаты клиента:{1}{2}", thumbprint,
                         Environment.NewLine, list));
                 }
 
-                return x509Certificate2Collection1[0];
+                return foundCertificates[0];
             }
             catch (Exception ex)
             {
