@@ -182,8 +182,8 @@ namespace Samples.CMS
             if (certificate == null)
                 throw new Exception(string.Format("Сертификат для {0} не найден", CertID));
 
-            var signer1 = new CPSigner();
-            signer1.Certificate = certificate;
+            var signer = new CPSigner();
+            signer.Certificate = certificate;
 
             var signerCAdES = new CadesSignedData();
             ((ICPSignedData5)signerCAdES).ContentEncoding = CADESCOM_CONTENT_ENCODING_TYPE.CADESCOM_BASE64_TO_BINARY; // ~~~~BASE64~~~~~~~
@@ -192,7 +192,7 @@ namespace Samples.CMS
             string signature = "";
             try
             {
-                signature = ((ICPSignedData5)signerCAdES).SignCades(signer1, CADESCOM_CADES_TYPE.CADESCOM_PKCS7_TYPE, true, CAdESCOM.CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
+                signature = ((ICPSignedData5)signerCAdES).SignCades(signer, CADESCOM_CADES_TYPE.CADESCOM_PKCS7_TYPE, true, CAdESCOM.CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
             }
             catch (Exception e)
             {
