@@ -21,7 +21,6 @@ namespace IS.GTNExpert.Platform.Encryption
             byte[] hash = md5Hasher.ComputeHash(number);
 
             uint value1 = BitConverter.ToUInt32(hash, 0);
-            uint value2 = BitConverter.ToUInt32(hash, 4);
             uint value3 = BitConverter.ToUInt32(hash, 12);
 
             uint result = value1 ^ value3;
@@ -39,7 +38,6 @@ namespace IS.GTNExpert.Platform.Encryption
             byte[] hash = md5Hasher.ComputeHash(number);
 
             uint value1 = BitConverter.ToUInt32(hash, 0);
-            uint value2 = BitConverter.ToUInt32(hash, 4);
             uint value3 = BitConverter.ToUInt32(hash, 12);
 
             uint result = value1 ^ value3;
@@ -55,7 +53,6 @@ namespace IS.GTNExpert.Platform.Encryption
             byte[] hash = md5Hasher.ComputeHash(number);
 
             uint value1 = BitConverter.ToUInt32(hash, 0);
-            uint value2 = BitConverter.ToUInt32(hash, 4);
             uint value3 = BitConverter.ToUInt32(hash, 12);
 
             uint result = value1 ^ value3;
@@ -71,7 +68,6 @@ namespace IS.GTNExpert.Platform.Encryption
             byte[] hash = md5Hasher.ComputeHash(number);
 
             uint value1 = BitConverter.ToUInt32(hash, 0);
-            uint value2 = BitConverter.ToUInt32(hash, 4);
             uint value3 = BitConverter.ToUInt32(hash, 12);
 
             uint result = value1 ^ value3;
